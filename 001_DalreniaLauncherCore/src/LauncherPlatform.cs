@@ -1,0 +1,5 @@
+namespace Dalrenia.Launcher.Core;
+/// <summary>
+/// Target systems; the error reporter takes its platform as a plain string.
+/// </summary>
+public enum LauncherPlatform { Windows, Linux, MacOS }

@@ -1,0 +1,50 @@
+namespace Dalrenia.Launcher.Core.Versioning;
+
+/// <summary>
+/// Semantische Version des Spiels.
+/// <para>Die Reihenfolge entsteht allein aus Major, Minor und Patch — der Zusatz
+/// (z. B. <c>-beta.2</c>) zählt weder beim Vergleich noch bei der Gleichheit.</para>
+/// </summary>
+public readonly struct GameVersion : IComparable<GameVersion>, IEquatable<GameVersion>
+{
+	private readonly string _suffix;
+
+	private GameVersion(int major, int minor, int patch, string suffix)
+	{
+		Major = major;
+		Minor = minor;
+		Patch = patch;
+		_suffix = suffix;
+	}
+
+	public int Major { get; }
+
+	public int Minor { get; }
+
+	public int Patch { get; }
+
+	public string Suffix => _suffix ?? string.Empty;
+
+	public string Core => $"{Major}.{Minor}.{Patch}";
+
+	public int CompareTo(GameVersion other)
+	{
+		int result = Major.CompareTo(other.Major);
+		if (result != 0) return result;
+
+		result = Minor.CompareTo(other.Minor);
+		return result != 0 ? result : Patch.CompareTo(other.Patch);
+	}
+
+	public bool Equals(GameVersion other) => CompareTo(other) == 0;
+
+	public override bool Equals(object? obj) => obj is GameVersion other && Equals(other);
+
+	public override int GetHashCode() => HashCode.Combine(Major, Minor, Patch);
+
+	public override string ToString() => Core + Suffix;
+
+	public static bool operator >(GameVersion left, GameVersion right) => left.CompareTo(right) > 0;
+
+	public static bool operator <(GameVersion left, GameVersion right) => left.CompareTo(right) < 0;
+}
