@@ -55,7 +55,7 @@ internal static class Setup
             // A cancel by the user exits with 0 and shows no error.
             if (result.Error == "cancelled") return 0;
             Report("Dalrenia konnte nicht installiert werden",
-                SetupRunner.Message(result.Error), true, console);
+                UpdateErrors.Message(result.Error), true, console);
             return 11;
         }
 
@@ -149,7 +149,8 @@ internal static class Setup
         return arguments;
     }
 
-    private static ISetupIntegration Integration() => new WindowsIntegration();
+    private static ISetupIntegration Integration() =>
+        OperatingSystem.IsWindows() ? new WindowsIntegration() : new LinuxIntegration([]);
 
     private static void Report(string instruction, string message, bool error, bool console)
     {
@@ -168,13 +169,13 @@ internal static class Setup
         catch (Exception error1) when (error1 is IOException or UnauthorizedAccessException or ObjectDisposedException) { }
     }
 
-    internal static void MacDialog(string text, bool error)
-    {
-    }
+    internal static void MacDialog(string text, bool error) =>
+        MacActivation.Script(error
+            ? "display dialog (item 1 of argv) with title \"Dalrenia\" buttons {\"OK\"} with icon stop"
+            : "display dialog (item 1 of argv) with title \"Dalrenia\" buttons {\"OK\"}", text);
 
-    private static void MacNotify(string text)
-    {
-    }
+    private static void MacNotify(string text) =>
+        MacActivation.Script("display notification (item 1 of argv) with title \"Dalrenia\"", text);
 
     /// <summary>
     /// Der Fortschritt an der Tastatur: feste Zeilen, die der Launcher kennt – und sichtbar

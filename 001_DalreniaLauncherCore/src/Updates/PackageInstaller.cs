@@ -191,6 +191,10 @@ public sealed class PackageInstaller
                     return null;
             }
 
+            // Entries made on Unix carry the file mode in the upper 16 bits.
+            if (!OperatingSystem.IsWindows() && (entry.ExternalAttributes >> 16 & 0x1FF) is var mode and not 0)
+                File.SetUnixFileMode(path, (UnixFileMode)mode);
+
             files.Add(new InstalledFile(declared.Path, declared.Size, declared.Sha256,
                 File.GetLastWriteTimeUtc(path).Ticks));
             done += declared.Size;

@@ -10,6 +10,8 @@ namespace Dalrenia.Launcher.Core.Updates
     [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dalrenia.Launcher.Core.Updates.InstallRecord))]
     [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dalrenia.Launcher.Core.Updates.UpdateClient.RawInfo))]
     [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dalrenia.Launcher.Core.Updates.IntegrityReport))]
+    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dalrenia.Launcher.Core.Updates.ReleaseManifest))]
+    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Dalrenia.Launcher.Core.Setup.SetupConfig))]
     public sealed partial class UpdateJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }

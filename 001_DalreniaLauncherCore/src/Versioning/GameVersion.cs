@@ -44,6 +44,30 @@ public readonly struct GameVersion : IComparable<GameVersion>, IEquatable<GameVe
 
 	public override string ToString() => Core + Suffix;
 
+	/// <summary>Liest <c>1.4.2</c> oder <c>1.4.2-beta.2</c>; der Zusatz bleibt für <see cref="ToString"/> erhalten.</summary>
+	public static bool TryParse(string? text, out GameVersion version)
+	{
+		version = default;
+		if (string.IsNullOrEmpty(text)) return false;
+
+		int dash = text.IndexOf('-');
+		string suffix = dash < 0 ? string.Empty : text.Substring(dash);
+		if (dash >= 0 && (suffix.Length == 1 || !suffix.Skip(1).All(c => char.IsAsciiLetterOrDigit(c) || c is '.' or '-')))
+			return false;
+
+		string[] parts = (dash < 0 ? text : text.Substring(0, dash)).Split('.');
+		var numbers = new int[3];
+		if (parts.Length != 3) return false;
+		for (int i = 0; i < 3; i++)
+		{
+			if (!int.TryParse(parts[i], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out numbers[i]))
+				return false;
+		}
+
+		version = new GameVersion(numbers[0], numbers[1], numbers[2], suffix);
+		return true;
+	}
+
 	public static bool operator >(GameVersion left, GameVersion right) => left.CompareTo(right) > 0;
 
 	public static bool operator <(GameVersion left, GameVersion right) => left.CompareTo(right) < 0;

@@ -20,6 +20,10 @@ internal static partial class TaskDialogs
     private const uint TdcbfOkButton = 0x0001;
     private const uint TdcbfYesButton = 0x0002;
     private const uint TdcbfNoButton = 0x0004;
+    private const uint TdcbfCancelButton = 0x0008;
+    private const uint TdfUseHiconMain = 0x0002;
+    private const uint TdfShowProgressBar = 0x0200;
+    private const uint TdfCallbackTimer = 0x0800;
     private const int IdYes = 6;
 
     private const uint TdnCreated = 0;
@@ -60,6 +64,58 @@ internal static partial class TaskDialogs
 
     [LibraryImport("kernel32.dll")]
     private static partial nint GetModuleHandleW(nint name);
+
+    /// <summary>Nur in den Common Controls 6; das Anwendungsmanifest fordert sie an.</summary>
+    [LibraryImport("comctl32.dll")]
+    private static unsafe partial int TaskDialogIndirect(
+        TaskDialogConfig* config, int* button, int* radioButton, int* verificationChecked);
+
+    /// <summary>
+    /// Zeigt den Fortschritt der Arbeit, die <paramref name="start"/> beginnt, mit Abbrechen-Knopf
+    /// und schließt sich, sobald sie fertig ist.
+    /// </summary>
+    public static unsafe SetupResult RunProgress(string title, string instruction,
+        Func<IProgress<UpdateProgress>, CancellationToken, Task<SetupResult>> start)
+    {
+        _start = start;
+        _cancel = new CancellationTokenSource();
+        _work = null;
+        _progress = null;
+        _closing = false;
+        var module = GetModuleHandleW(0);
+        var config = new TaskDialogConfig
+        {
+            Size = (uint)sizeof(TaskDialogConfig),
+            Instance = module,
+            Flags = TdfSizeToContent | TdfAllowDialogCancellation | TdfShowProgressBar | TdfCallbackTimer
+                    | TdfUseHiconMain,
+            CommonButtons = TdcbfCancelButton,
+            WindowTitle = Marshal.StringToHGlobalUni(title),
+            // Das Programmsymbol der eigenen Datei.
+            MainIcon = LoadIconW(module, IdiApplication),
+            MainInstruction = Marshal.StringToHGlobalUni(instruction),
+            // The content area exists only when the dialog starts with a text.
+            Content = Marshal.StringToHGlobalUni("Wird vorbereitet …"),
+            Callback = &Callback,
+            Width = 300
+        };
+        try
+        {
+            TaskDialogIndirect(&config, null, null, null);
+            return Finish();
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(config.WindowTitle);
+            Marshal.FreeHGlobal(config.MainInstruction);
+            Marshal.FreeHGlobal(config.Content);
+            if (_contentText != 0) Marshal.FreeHGlobal(_contentText);
+            _contentText = 0;
+            _lastContent = string.Empty;
+            _cancel.Dispose();
+            _cancel = null;
+        }
+    }
 
     /// <summary>Ein reiner Hinweis-Dialog und danach weiter.</summary>
     public static void Message(string title, string instruction, string content, bool error) =>
@@ -189,6 +245,36 @@ internal static partial class TaskDialogs
         if (progress.BytesPerSecond > 0)
             text += $" ({ReleasePaths.FormatBytes((long)progress.BytesPerSecond, "de")}/s)";
         return text;
+    }
+
+    /// <summary>TASKDIALOGCONFIG aus commctrl.h, dort mit Packung 1.</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    private unsafe struct TaskDialogConfig
+    {
+        public uint Size;
+        public nint Parent;
+        public nint Instance;
+        public uint Flags;
+        public uint CommonButtons;
+        public nint WindowTitle;
+        public nint MainIcon;
+        public nint MainInstruction;
+        public nint Content;
+        public uint ButtonCount;
+        public nint Buttons;
+        public int DefaultButton;
+        public uint RadioButtonCount;
+        public nint RadioButtons;
+        public int DefaultRadioButton;
+        public nint VerificationText;
+        public nint ExpandedInformation;
+        public nint ExpandedControlText;
+        public nint CollapsedControlText;
+        public nint FooterIcon;
+        public nint Footer;
+        public delegate* unmanaged<nint, uint, nint, nint, nint, int> Callback;
+        public nint CallbackData;
+        public uint Width;
     }
 
     /// <summary>Der Fortschritt landet aus dem Hintergrundlauf im Dialog – der nächste Zeitgeber-Schlag zeigt ihn.</summary>

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 
-namespace Dalrenia.Launcher.Boot.Windows.ShellLink;
+namespace Dalrenia.Launcher.Boot.Windows.Com;
 
 [GeneratedComInterface]
 [Guid("000214F9-0000-0000-C000-000000000046")] // IID_IShellLinkW
