@@ -26,6 +26,6 @@ public sealed class InstallLayout
         // A blank or whitespace-only value counts as unset and falls back to the per-user default.
         if (!string.IsNullOrWhiteSpace(overridden)) return Path.GetFullPath(overridden);
         return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalrenia");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Dalrenia");
     }
 }
