@@ -9,7 +9,7 @@ namespace Dalrenia.Launcher.Boot.Windows;
 /// Die nativen Windows-Aufgabendialoge.
 /// </summary>
 [SupportedOSPlatform("windows")]
-internal static partial class TaskDialogs
+internal static unsafe partial class TaskDialogs
 {
     private static readonly nint TdErrorIcon = 0xFFFE;
     private static readonly nint TdInformationIcon = 0xFFFD;
@@ -82,33 +82,15 @@ internal static partial class TaskDialogs
         _work = null;
         _progress = null;
         _closing = false;
-        var module = GetModuleHandleW(0);
-        var config = new TaskDialogConfig
-        {
-            Size = (uint)sizeof(TaskDialogConfig),
-            Instance = module,
-            Flags = TdfSizeToContent | TdfAllowDialogCancellation | TdfShowProgressBar | TdfCallbackTimer
-                    | TdfUseHiconMain,
-            CommonButtons = TdcbfCancelButton,
-            WindowTitle = Marshal.StringToHGlobalUni(title),
-            // Das Programmsymbol der eigenen Datei.
-            MainIcon = LoadIconW(module, IdiApplication),
-            MainInstruction = Marshal.StringToHGlobalUni(instruction),
-            // The content area exists only when the dialog starts with a text.
-            Content = Marshal.StringToHGlobalUni("Wird vorbereitet …"),
-            Callback = &Callback,
-            Width = 300
-        };
         try
         {
-            TaskDialogIndirect(&config, null, null, null);
+            // The content area exists only when the dialog starts with a text; the icon is the program's own.
+            Show(title, instruction, "Wird vorbereitet …", TdcbfCancelButton, LoadIconW(GetModuleHandleW(0), IdiApplication),
+                TdfShowProgressBar | TdfCallbackTimer | TdfUseHiconMain, &Callback);
             return Finish();
         }
         finally
         {
-            Marshal.FreeHGlobal(config.WindowTitle);
-            Marshal.FreeHGlobal(config.MainInstruction);
-            Marshal.FreeHGlobal(config.Content);
             if (_contentText != 0) Marshal.FreeHGlobal(_contentText);
             _contentText = 0;
             _lastContent = string.Empty;
@@ -127,7 +109,8 @@ internal static partial class TaskDialogs
             System.IntPtr.Zero) == IdYes;
 
     private static unsafe int Show(
-        string title, string instruction, string content, uint buttons, nint icon)
+        string title, string instruction, string content, uint buttons, nint icon,
+        uint flags = 0, delegate* unmanaged<nint, uint, nint, nint, nint, int> callback = null)
     {
         // The strings are unmanaged copies, freed in finally. With empty content the pointer stays
         // null and the dialog shows no content area.
@@ -135,12 +118,13 @@ internal static partial class TaskDialogs
         {
             Size = (uint)sizeof(TaskDialogConfig),
             Instance = GetModuleHandleW(0),
-            Flags = TdfSizeToContent | TdfAllowDialogCancellation,
+            Flags = TdfSizeToContent | TdfAllowDialogCancellation | flags,
             CommonButtons = buttons,
             WindowTitle = Marshal.StringToHGlobalUni(title),
             MainIcon = icon,
             MainInstruction = Marshal.StringToHGlobalUni(instruction),
             Content = content.Length > 0 ? Marshal.StringToHGlobalUni(content) : System.IntPtr.Zero,
+            Callback = callback,
             Width = 300
         };
         try
