@@ -31,6 +31,7 @@ internal static unsafe partial class TaskDialogs
     private const uint TdnTimer = 4;
 
     private const uint TdmClickButton = 1126;
+    private const uint TdmSetMarqueeProgressBar = 1127;
     private const uint TdmSetProgressBarRange = 1129;
     private const uint TdmSetProgressBarPos = 1130;
     private const uint TdmSetProgressBarMarquee = 1131;
@@ -194,6 +195,7 @@ internal static unsafe partial class TaskDialogs
                         // Disabling the button stops a second press while the abort is in
                         // progress.
                         SendMessageW(window, TdmEnableButton, Cancel, nint.Zero);
+                        SendMessageW(window, TdmSetMarqueeProgressBar, 1, nint.Zero);
                         SendMessageW(window, TdmSetProgressBarMarquee, 2, nint.Zero);
                         SetContent(window, "Wird abgebrochen …");
                         return SFalse;
