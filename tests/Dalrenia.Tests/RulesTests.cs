@@ -105,6 +105,7 @@ public sealed class RulesTests : IDisposable
         var entry = File.ReadAllText(integration.DesktopFile);
         Assert.Equal(_scratch["share/applications/dalrenia.desktop"], integration.DesktopFile);
         Assert.Contains($"Exec=\"{layout.Bootstrapper}\"\n", entry);
+        Assert.Contains($"Path={layout.Root}\n", entry);
         Assert.Contains("X-Dalrenia-Version=1.2.0\n", entry);
         Assert.False(File.Exists(integration.IconFile));
         integration.Remove(layout);

@@ -54,7 +54,7 @@ public sealed class LinuxIntegration : ISetupIntegration
             "Name=Dalrenia",
             "Comment=Dalrenia starten – der Launcher hält das Spiel aktuell",
             "Exec=" + Quote(layout.Bootstrapper),
-            "Path=" + Quote(layout.Root),
+            "Path=" + layout.Root,
             "Icon=" + iconName,
             "Terminal=false",
             "Categories=Game;",
@@ -80,7 +80,7 @@ public sealed class LinuxIntegration : ISetupIntegration
         }
     }
 
-    /// <summary>Quotes a path for the <c>.desktop</c> Exec/Path syntax.</summary>
+    /// <summary>Quotes a path for the <c>.desktop</c> Exec syntax.</summary>
     private static string Quote(string path) =>
         path.Any(c => c is ' ' or '"' or '$' or '`' or '\\')
             ? "\"" + path.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("`", "\\`") + "\""

@@ -122,11 +122,13 @@ public sealed class PackageInstaller
                 JsonSerializer.Serialize(record, UpdateJsonContext.Default.InstallRecord), ct)
                 .ConfigureAwait(false);
 
-            // If the old folder cannot be removed, Directory.Move throws because the target
-            // exists, and the catch discards the temp copy.
-            TryDelete(target);
+            // The old folder is moved aside whole before it is deleted: if it is in use, the move
+            // throws, the catch discards the temp copy and the old installation stays untouched.
+            var old = target + ".old-" + Guid.NewGuid().ToString("N")[..8];
+            if (Directory.Exists(target)) Directory.Move(target, old);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             Directory.Move(temp, target);
+            TryDelete(old);
         }
         catch
         {
