@@ -113,13 +113,14 @@ internal static class Setup
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
         WriteLine("Dalrenia wird installiert …");
         using var cancel = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, e) =>
+        ConsoleCancelEventHandler onCancel = (_, e) =>
         {
             // Setting Cancel keeps the process alive on Ctrl+C, so the runner can react to the
             // token instead of being killed.
             e.Cancel = true;
             cancel.Cancel();
         };
+        Console.CancelKeyPress += onCancel;
         try
         {
             return runner.RunAsync(config, new ConsoleProgress(), cancel.Token)
@@ -131,6 +132,8 @@ internal static class Setup
             // alike.
             return new SetupResult(false, "cancelled", null, false);
         }
+        // The token source is disposed on return, so a later Ctrl+C must not reach it.
+        finally { Console.CancelKeyPress -= onCancel; }
     }
 
     /// <summary>Die Argumente, die der frische Launcher zu sehen bekommt – ohne die des Bootstrappers.</summary>
