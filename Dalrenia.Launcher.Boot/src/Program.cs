@@ -13,11 +13,11 @@ public static class Program
 	{
 		Crash.Install();
 		var layout = new InstallLayout(InstallLayout.DefaultRoot(Environment.GetEnvironmentVariable));
-		var executable = AppContext.BaseDirectory;
-		var currentLauncher = Path.Combine(executable, "DalreniaLauncher.exe");
+		var baseDirectory = AppContext.BaseDirectory;
+		var currentLauncher = Path.Combine(baseDirectory, "DalreniaLauncher.exe");
 		// Trailing separators are trimmed and case is ignored, so "C:\W\" and "c:\w" count as the
 		// same install root.
-		var running = string.Equals(Path.GetFullPath(executable).TrimEnd(Path.DirectorySeparatorChar), layout.Root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+		var running = string.Equals(Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar), layout.Root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
 		// Uninstall is checked before the single-instance handoff so it is never forwarded to a
 		// running launcher.
 		if (args.Contains("--uninstall", StringComparer.Ordinal))
@@ -58,7 +58,7 @@ public static class Program
 			// version is strictly newer; equal or unparsable versions keep the install.
 			if (current?.Launcher.Current is null || !File.Exists(Path.Combine(layout.LauncherDirectory(current.Launcher.Current), ReleasePaths.LauncherEntry(current.Platform))) || (GameVersion.TryParse(launcherVersion, out var packaged) && GameVersion.TryParse(current.Launcher.Current, out var installed) && packaged > installed))
 			{
-				Bootstrapper.InstallFrom(executable, layout, launcherVersion);
+				Bootstrapper.InstallFrom(baseDirectory, layout, launcherVersion);
 			}
 		}
 

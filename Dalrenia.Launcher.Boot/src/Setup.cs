@@ -146,8 +146,8 @@ internal static class Setup
             // Both options take a value, and i++ drops that value as well. If the option comes
             // last, the loop simply ends.
             if (argument is "--setup" or "--channel") { i++; continue; }
-            if (args[i] == "--console") continue;
-            arguments.Add(args[i]);
+            if (argument == "--console") continue;
+            arguments.Add(argument);
         }
         return arguments;
     }
@@ -169,7 +169,7 @@ internal static class Setup
     private static void WriteLine(string text, bool error = false)
     {
         try { (error ? Console.Error : Console.Out).WriteLine(text); }
-        catch (Exception error1) when (error1 is IOException or UnauthorizedAccessException or ObjectDisposedException) { }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ObjectDisposedException) { }
     }
 
     internal static void MacDialog(string text, bool error) =>

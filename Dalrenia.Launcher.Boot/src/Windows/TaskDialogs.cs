@@ -107,7 +107,7 @@ internal static unsafe partial class TaskDialogs
     /// <summary>Ja/Nein – für destruktive Aktionen.</summary>
     public static bool Confirm(string title, string instruction, string content) =>
         Show(title, instruction, content, TdcbfYesButton | TdcbfNoButton,
-            System.IntPtr.Zero) == IdYes;
+            nint.Zero) == IdYes;
 
     private static unsafe int Show(
         string title, string instruction, string content, uint buttons, nint icon,
@@ -124,7 +124,7 @@ internal static unsafe partial class TaskDialogs
             WindowTitle = Marshal.StringToHGlobalUni(title),
             MainIcon = icon,
             MainInstruction = Marshal.StringToHGlobalUni(instruction),
-            Content = content.Length > 0 ? Marshal.StringToHGlobalUni(content) : System.IntPtr.Zero,
+            Content = content.Length > 0 ? Marshal.StringToHGlobalUni(content) : nint.Zero,
             Callback = callback,
             Width = 300
         };
