@@ -67,7 +67,7 @@ public sealed class Bootstrapper(InstallLayout layout, IBootProcessRunner runner
             state = InstallState.Load(_layout.Root) ?? state;
             // The state is reloaded first so that saves the child made while running are not
             // overwritten. If it can't be read, the in-memory copy is used instead.
-            state!.LauncherCrashes.Add(new LauncherCrash(version, _time.GetUtcNow()));
+            state.LauncherCrashes.Add(new LauncherCrash(version, _time.GetUtcNow()));
             // Pruning covers entries of all versions. With crashes at 10:00 and 10:40, the count
             // is 2 and triggers a fallback. With crashes at 10:00 and 11:05, the first is dropped
             // and the count is 1.
@@ -192,7 +192,7 @@ public sealed class Bootstrapper(InstallLayout layout, IBootProcessRunner runner
             // Build metadata after '+' is cut off, so "1.4.2+abc" becomes "1.4.2". Only
             // FileNotFoundException is caught, and other errors propagate.
             var product = FileVersionInfo.GetVersionInfo(launcherExecutable).ProductVersion?.Split('+')[0];
-            return GameVersion.TryParse(product, out var version) ? $"{version!.Major}.{version.Minor}.{version.Patch}" : "0.0.0";
+            return GameVersion.TryParse(product, out var version) ? version.Core : "0.0.0";
         }
         catch (FileNotFoundException)
         {
