@@ -26,8 +26,7 @@ public sealed class SetupRunner(InstallLayout layout, IUpdateClient client, IRea
         var state = InstallState.Load(layout.Root) ?? new InstallState();
         state.Channel = config.Channel;
         state.Platform = platform;
-        state.Launcher.Previous = state.Launcher.Current == info.Version ? state.Launcher.Previous : state.Launcher.Current;
-        state.Launcher.Current = info.Version;
+        state.Launcher.Install(info.Version);
         state.Save(layout.Root);
 
         bool integrated;

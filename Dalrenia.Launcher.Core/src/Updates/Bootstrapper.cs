@@ -142,8 +142,7 @@ public sealed class Bootstrapper(InstallLayout layout, IBootProcessRunner runner
         var state = InstallState.Load(layout.Root) ?? new InstallState();
         // Reinstalling the current version keeps Previous. Otherwise the old Current becomes
         // Previous: Current 1.2.0 plus install 1.3.0 gives Previous 1.2.0, Current 1.3.0.
-        state.Launcher.Previous = state.Launcher.Current == version ? state.Launcher.Previous : state.Launcher.Current;
-        state.Launcher.Current = version;
+        state.Launcher.Install(version);
         state.Save(layout.Root);
     }
 

@@ -18,6 +18,13 @@ public sealed class InstalledComponent
 
     /// <summary>Versionen, die beim Start scheiterten und gesperrt sind.</summary>
     public List<string> Blocked { get; set; } = [];
+
+    /// <summary>Macht die Version zur gewählten; die bisherige wird zur vorigen, außer es ist dieselbe.</summary>
+    public void Install(string version)
+    {
+        Previous = Current == version ? Previous : Current;
+        Current = version;
+    }
 }
 
 public sealed record LauncherCrash(string Version, DateTimeOffset At);
